@@ -19,7 +19,7 @@ namespace Common.ServiceBus
         {
             _bus = Bus.Factory.CreateUsingRabbitMq(sb =>
             {
-                var host = sb.Host(rabbitUri, h =>
+                sb.Host(rabbitUri, h =>
                 {
                     h.Username(userName);
                     h.Password(passWord);
@@ -27,7 +27,7 @@ namespace Common.ServiceBus
 
                 sb.UseJsonSerializer();
 
-                sb.ReceiveEndpoint(host, queueName, e =>
+                sb.ReceiveEndpoint(queueName, e =>
                 {
                     // The handler awaits the callback, so the message counts as handled only once
                     // the returned task completes. A faulting callback faults the handler.

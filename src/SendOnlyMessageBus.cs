@@ -18,7 +18,7 @@ namespace Common.ServiceBus
         {
             _bus = Bus.Factory.CreateUsingRabbitMq(sb =>
             {
-                var host = sb.Host(rabbitUri, h =>
+                sb.Host(rabbitUri, h =>
                 {
                     h.Username(userName);
                     h.Password(passWord);
