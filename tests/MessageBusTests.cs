@@ -7,6 +7,9 @@ using Xunit;
 
 namespace Common.ServiceBus.Tests
 {
+    /// <summary>
+    /// The message that the tests publish.
+    /// </summary>
     public interface IOrderPlaced
     {
         Guid Id { get; }
