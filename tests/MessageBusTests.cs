@@ -30,8 +30,8 @@ namespace Common.ServiceBus.Tests
         {
             return new ReceiveOnlyMessageBus<IOrderPlaced>(RabbitUri, "guest", "guest", queueName, message =>
             {
-                _received.Add(fail ? throw new InvalidOperationException() : message.Id + " " + message.Name);
-                return Task.CompletedTask;
+                _received.Add(message.Id + " " + message.Name);
+                return fail ? throw new InvalidOperationException() : Task.CompletedTask;
             });
         }
 
@@ -61,14 +61,20 @@ namespace Common.ServiceBus.Tests
         [Fact]
         public async Task MessageWhoseCallbackThrowsLandsInTheErrorQueue()
         {
+            // The error queue, once bound to IOrderPlaced, would get the message straight from the publish.
+            using (var connection = new RabbitMQ.Client.ConnectionFactory().CreateConnection())
+            {
+                connection.CreateModel().QueueDelete("bus_tests_failing_error", false, false);
+            }
             var failing = Receiver("bus_tests_failing", fail: true);
-            var errors = Receiver("bus_tests_failing_error");
             await failing.StartBus();
-            await errors.StartBus();
             var id = Guid.NewGuid();
 
             await new SendOnlyMessageBus(RabbitUri, "guest", "guest").PublishEvent<IOrderPlaced>(new { Id = id, Name = "bad" });
 
+            Assert.Equal(id + " bad", await Next(id));
+            var errors = Receiver("bus_tests_failing_error");
+            await errors.StartBus();
             Assert.Equal(id + " bad", await Next(id));
             await failing.StopBus();
             await errors.StopBus();
