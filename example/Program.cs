@@ -24,6 +24,8 @@ namespace Common.ServiceBus.Example
         {
             var rabbitUri = new Uri(args[0]);
             var dispatcher = new SignalrDispatcher(args[1], "RecordHub");
+            // Connects before the messages arrive, since two first sends at once race on the connection.
+            dispatcher.Start();
             var pending = new CountdownEvent(2);
             var receiver = new ReceiveOnlyMessageBus<IRecordSaved>(rabbitUri, "guest", "guest", "example_records", async message =>
             {
