@@ -12,6 +12,7 @@ namespace Common.ServiceBus
     {
         private HubConnection _hubConnection;
         private IHubProxy _hubProxy;
+        private Task _startTask;
 
         private readonly string _url;
         private readonly string _hubName;
@@ -24,16 +25,15 @@ namespace Common.ServiceBus
         
         public void Start()
         {
-            // Stops a live connection before a new one replaces it, so the old one is not left
-            // running.
-            if (_hubConnection?.State == ConnectionState.Connected)
+            // Stops the old connection, so it is not left running.
+            if (_hubConnection != null)
             {
                 Stop();
             }
 
             GetSignalRHubConnection(_url, _hubName);
             // Start is not awaited, so the connection may still be connecting when this returns.
-            _hubConnection.Start(); 
+            _startTask = _hubConnection.Start(); 
         }
 
         public void Stop()
@@ -57,7 +57,7 @@ namespace Common.ServiceBus
 
             try
             {
-
+                await _startTask;
                 await _hubProxy.Invoke("Create", id.ToString());
                 
 
@@ -96,6 +96,7 @@ namespace Common.ServiceBus
 
             try
             {
+                await _startTask;
                 await _hubProxy.Invoke("Update", id.ToString());
               
             }
@@ -117,6 +118,7 @@ namespace Common.ServiceBus
 
             try
             {
+                await _startTask;
                 await _hubProxy.Invoke("Delete", id.ToString());
                 
 

@@ -19,12 +19,14 @@ namespace Common.ServiceBus.Tests
                 hub.StandardOutput.ReadLine();
                 var dispatcher = new SignalrDispatcher("http://127.0.0.1:5124", "RecordHub");
                 Guid created = Guid.NewGuid(), updated = Guid.NewGuid(), deleted = Guid.NewGuid();
+                var sent = Stopwatch.StartNew();
 
                 await dispatcher.SendCreateMessage(created);
                 await dispatcher.SendUpdateMessage(updated);
                 await dispatcher.SendDeleteMessage(deleted);
                 dispatcher.Stop();
 
+                Assert.True(sent.ElapsedMilliseconds < 4000);
                 Assert.Equal($"RecordHub Create {created}", hub.StandardOutput.ReadLine());
                 Assert.Equal($"RecordHub Update {updated}", hub.StandardOutput.ReadLine());
                 Assert.Equal($"RecordHub Delete {deleted}", hub.StandardOutput.ReadLine());
