@@ -46,8 +46,7 @@ namespace Common.ServiceBus
         private void GetSignalRHubConnection(string url, string hubName)
         {
             _hubConnection = new HubConnection(url);
-            // The timeout is 30 minutes: days 0, hours 0, minutes 30, seconds 0.
-            _hubConnection.TransportConnectTimeout = new TimeSpan(0, 0, 30, 0);
+            _hubConnection.TransportConnectTimeout = TimeSpan.FromMinutes(30);
             _hubProxy = _hubConnection.CreateHubProxy(hubName);
         }
 
