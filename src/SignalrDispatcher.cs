@@ -31,7 +31,7 @@ namespace Common.ServiceBus
                 Stop();
             }
 
-            GetSignalRHubConnection(_url, _hubName);
+            CreateSignalRHubConnection(_url, _hubName);
             // Start is not awaited, so the connection may still be connecting when this returns.
             _startTask = _hubConnection.Start(); 
         }
@@ -43,7 +43,7 @@ namespace Common.ServiceBus
         }
        
 
-        private void GetSignalRHubConnection(string url, string hubName)
+        private void CreateSignalRHubConnection(string url, string hubName)
         {
             _hubConnection = new HubConnection(url);
             _hubConnection.TransportConnectTimeout = TimeSpan.FromMinutes(30);
